@@ -92,7 +92,7 @@ namespace MotionLink
             // intensity 1 to 0 and 3 to 1 (2 gives 0.5).
             var evt = new SwingEvent
             {
-                Kind = rot >= acc ? SwingKind.Wrist : SwingKind.Arm,
+                Kind = rot >= acc ? SwingKind.Swing : SwingKind.Punch,
                 Intensity = intensity,
                 Strength01 = Mathf.Clamp01((intensity - 1f) / 2f),
                 Forehand = forehand,
