@@ -455,6 +455,7 @@ namespace MotionLink
 
         private void Vibrate(int ms)
         {
+            Handheld.Vibrate();
         }
 
         // ================================================================ GUI
