@@ -44,7 +44,7 @@ namespace MotionLinkPlayer
             body.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             body.AddComponent<Renderer>();
             var racket = new GameObject("Racket");
-            racket.transform.position = new Vector3(0.5f, 1f, 0.6f);
+            racket.transform.position = new Vector3(0.5f, 1f, 0.8f);
             racket.AddComponent<Renderer>();
             var follower = body.AddComponent<RacketFollower>();
             follower.player = body.transform;
