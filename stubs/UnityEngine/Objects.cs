@@ -132,7 +132,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         // Life-cycle state kept by Engine.
-        internal int creation;
+        internal int creation, order;
         internal bool awoken, live, started, dying;
     }
 
