@@ -362,12 +362,12 @@ namespace MotionLink
             FlashAge = 0f;
             FlashColor = e.Kind == SwingKind.Punch ? new Color(1f, 0.4f, 0.3f) : new Color(0.3f, 0.75f, 1f);
 
-            if (State != TennisState.Playing || ballState != BallState.Incoming) return;
+            if (State != TennisState.Playing || ballState != BallState.Incoming || wrongSide) return;
 
             float rel = t - travelTime;
             // A swing in time but on the wrong side scores nothing and leaves the ball Incoming,
-            // so the timeout above ends the game. wrongSide keeps EndGame from replacing this
-            // message with "Missed!".
+            // so the timeout above ends the game. wrongSide ignores any later swing at this ball
+            // and keeps EndGame from replacing this message with "Missed!".
             if (Mathf.Abs(rel) <= hitWindow && requireCorrectSide && !RacketOnSide(side))
             {
                 // You swung at the right moment but on the wrong side - that's the whole point of the game

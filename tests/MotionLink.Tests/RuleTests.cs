@@ -250,8 +250,13 @@ namespace MotionLink.Tests
 
             Input.PressKey(KeyCode.Space);
             Until(() => game.State == TennisState.Playing);
-            Aim(-NextServe(game));
-            Frames(107);
+            int side = NextServe(game);
+            Aim(-side);
+            Frames(97); // 0.18 s before the ball arrives
+            Swing(12f, 1);
+            Assert.StartsWith("Other side!", game.Message);
+            Aim(side);
+            Frames(22); // past the cooldown, still inside the window
             Swing(12f, 1);
             Assert.StartsWith("Other side!", game.Message);
             Until(() => game.State == TennisState.GameOver);
