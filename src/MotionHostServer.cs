@@ -91,7 +91,7 @@ namespace MotionLink
             {
                 // Fixed port, so a second running copy fails here with AddressAlreadyInUse.
                 // Non-blocking so Receive can poll from Update without stalling the frame.
-                udp = new UdpClient(new IPEndPoint(IPAddress.Any, 47800));
+                udp = new UdpClient(new IPEndPoint(IPAddress.Any, MotionProtocol.HostPort));
                 udp.EnableBroadcast = true;
                 udp.Client.Blocking = false;
                 // Windows: a closed UDP socket otherwise reports ICMP "port unreachable" as a
@@ -195,7 +195,7 @@ namespace MotionLink
 
             // Timeouts
             foreach (var p in Players)
-                if (p.Connected && now - p.LastSeen > 3f) Drop(p);
+                if (p.Connected && now - p.LastSeen > MotionProtocol.TimeoutSeconds) Drop(p);
 
             // Keep re-announcing the current screen
             if (now >= nextScreenResend) BroadcastScreen();
@@ -253,7 +253,7 @@ namespace MotionLink
                 {
                     case MotionProtocol.PacketType.Hello:
                         // The payload starts at byte 3, right after the header.
-                        HandleHello(ep, MotionProtocol.ReadName(data, data.Length, 3), now);
+                        HandleHello(ep, MotionProtocol.ReadName(data, data.Length, MotionProtocol.HeaderSize), now);
                         break;
                     case MotionProtocol.PacketType.Motion:
                         HandleMotion(ep, data, now);
@@ -264,7 +264,7 @@ namespace MotionLink
                         if (p != null && data.Length >= 7)
                         {
                             p.LastSeen = now;
-                            var sent = MotionProtocol.ReadFloat(data, 3);
+                            var sent = MotionProtocol.ReadFloat(data, MotionProtocol.HeaderSize);
                             // Sent 10.00 s, now 10.04 s gives 40 ms. Values outside 0..5000 ms are
                             // ignored; others move 30% toward the new value: 40 old, 60 new gives
                             // 46.

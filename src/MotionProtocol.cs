@@ -32,13 +32,13 @@ namespace MotionLink
         /// Header 3, seq 4, time 4, quaternion 16, two vectors at 12 each, then buttons and
         /// recenter count at 1 each.
         /// </summary>
-        public const int MotionPacketSize   = 3 + 4 + 4 + 16 + 12 + 12 + 1 + 1;   // = 53
+        public const int MotionPacketSize   = HeaderSize + 4 + 4 + 16 + 12 + 12 + 1 + 1;   // = 53
 
         /// <summary>Seconds with no packet before the source declares itself disconnected.</summary>
         public const float TimeoutSeconds = 3.0f;
 
         /// <summary>Fixed prefix ahead of the trailing name: header + screen + countdown + 2 score + 2 best.</summary>
-        public const int ScreenStateFixedSize = 3 + 1 + 1 + 2 + 2;
+        public const int ScreenStateFixedSize = HeaderSize + 1 + 1 + 2 + 2;
 
         /// <summary>
         /// Always writes 5 bytes: header, button byte and press id.
@@ -128,7 +128,7 @@ namespace MotionLink
             buf[0] = Magic;
             buf[1] = Version;
             buf[2] = (byte)type;
-            return 3;
+            return HeaderSize;
         }
 
         public static int WriteMotion(byte[] buf, ref MotionSample s)

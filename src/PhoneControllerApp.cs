@@ -217,7 +217,7 @@ namespace MotionLink
             Receive();
 
             float now = Time.realtimeSinceStartup;
-            if (host != null && now - lastHostPacket > 3f)
+            if (host != null && now - lastHostPacket > MotionProtocol.TimeoutSeconds)
             {
                 Disconnect();                    // host went away or Wi-Fi flapped
             }
@@ -300,7 +300,7 @@ namespace MotionLink
             // Broadcast targets are rebuilt every 3 s, or on every hello while the list is empty.
             if (now >= nextTargetRefresh || helloTargets.Count == 0)
             {
-                helloTargets = NetUtil.BroadcastTargets(47800);
+                helloTargets = NetUtil.BroadcastTargets(MotionProtocol.HostPort);
                 nextTargetRefresh = now + 3f;
             }
 
@@ -314,7 +314,7 @@ namespace MotionLink
             {
                 IPAddress a;
                 if (IPAddress.TryParse(ipField.Trim(), out a))
-                    Send(n, new IPEndPoint(a, 47800));
+                    Send(n, new IPEndPoint(a, MotionProtocol.HostPort));
             }
         }
 
@@ -339,7 +339,7 @@ namespace MotionLink
                 // Packets with a bad header are skipped, and draining continues.
                 if (!MotionProtocol.TryReadHeader(data, data.Length, out type)) continue;
                 // Payload offsets below are relative to this.
-                int p = 3;                       // header size
+                int p = MotionProtocol.HeaderSize;
 
                 switch (type)
                 {
@@ -350,8 +350,8 @@ namespace MotionLink
                         // Needs at least the player-index byte after the header.
                         if (data.Length < p + 1) break;
                         bool wasPaired = host != null;
-                        // Replies go to the fixed port 47800, not to the sender's source port.
-                        host = new IPEndPoint(from.Address, 47800);
+                        // Replies go to the fixed HostPort, not to the sender's source port.
+                        host = new IPEndPoint(from.Address, MotionProtocol.HostPort);
                         playerIndex = data[p];
                         hostName = MotionProtocol.ReadName(data, data.Length, p + 1);
                         lastHostPacket = Time.realtimeSinceStartup;
