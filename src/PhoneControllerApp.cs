@@ -118,7 +118,7 @@ namespace MotionLink
         private static readonly Color Orange = new Color(0.95f, 0.6f, 0.1f);
         private static readonly Color Red = new Color(0.85f, 0.2f, 0.2f);
         private GUIStyle title, big, huge, small, button, bigButton;
-        private GUIStyle @field;
+        private GUIStyle field;
         private Texture2D white;
 
         // ================================================================ lifecycle
@@ -474,7 +474,7 @@ namespace MotionLink
             button = new GUIStyle(GUI.skin.button) { fontSize = 22, fontStyle = FontStyle.Bold, wordWrap = true, richText = true };
             // Derived from button, so it keeps rich text and word wrap.
             bigButton = new GUIStyle(button) { fontSize = 34 };
-            @field = new GUIStyle(GUI.skin.textField) { fontSize = 20, alignment = TextAnchor.MiddleCenter };
+            field = new GUIStyle(GUI.skin.textField) { fontSize = 20, alignment = TextAnchor.MiddleCenter };
             title.normal.textColor = big.normal.textColor = huge.normal.textColor = Color.white;
             small.normal.textColor = new Color(1, 1, 1, 0.7f);
         }
@@ -548,7 +548,7 @@ namespace MotionLink
 
             float fieldY = H - 130;
             GUI.Label(new Rect(16, fieldY, 368, 22), "Not finding it? Type the IP shown on the laptop:", small);
-            ipField = GUI.TextField(new Rect(16, fieldY + 28, 260, 52), ipField, 15, @field);
+            ipField = GUI.TextField(new Rect(16, fieldY + 28, 260, 52), ipField, 15, field);
             if (GUI.Button(new Rect(284, fieldY + 28, 100, 52), "Connect", button))
             {
                 // Drops any pairing and hellos at once. The address is saved before any Welcome

@@ -385,12 +385,12 @@ namespace MotionLink
             // about 11.5° of vertical. In that case the forward axis gives no usable aim.
             if (aim.sqrMagnitude < 0.04f)
             {
-                Vector3 up = rel * Vector3.right;
-                up.y = 0f;
-                if (up.sqrMagnitude < 0.04f) return;   // dead vertical both ways: keep last aim
+                Vector3 side = rel * Vector3.right;
+                side.y = 0f;
+                if (side.sqrMagnitude < 0.04f) return;   // dead vertical both ways: keep last aim
                 // A −90° turn about Y maps the side axis onto the direction forward would have
                 // pointed.
-                aim = Quaternion.Euler(0f, -90f, 0f) * up;
+                aim = Quaternion.Euler(0f, -90f, 0f) * side;
             }
             float h = Vector3.SignedAngle(Vector3.forward, aim, Vector3.up);
             // Example: prev 170°, h −170° gives a delta of +20° rather than −340°.
